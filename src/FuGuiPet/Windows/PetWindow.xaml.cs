@@ -90,7 +90,7 @@ public partial class PetWindow : Window
 
         _updater = new AppUpdater(
             DevModeEnabled,
-            progressChanged: payload => Dispatcher.BeginInvoke(new Action(() =>
+            onStateChange: payload => Dispatcher.BeginInvoke(new Action(() =>
             {
                 _settingsWindow?.Send(new Dictionary<string, object?>
                 {
@@ -98,8 +98,8 @@ public partial class PetWindow : Window
                     ["payload"] = payload,
                 });
             })),
-            requiredDenied: () => Dispatcher.BeginInvoke(new Action(EnforceMandatoryUpdate)),
-            installerStarted: () => Dispatcher.BeginInvoke(new Action(QuitApp))
+            onMandatoryRequired: () => Dispatcher.BeginInvoke(new Action(EnforceMandatoryUpdate)),
+            onRequestTerminate: () => Dispatcher.BeginInvoke(new Action(QuitApp))
         );
 
         // 创建定时器

@@ -714,6 +714,155 @@ public sealed class AppUpdater : IDisposable
         }
     }
 
+    // --------------------------------------------------------- API: install
+
+    /// <summary>
+    /// Downloads the known update into the resumable <c>.part</c> file, verifies
+    /// size and SHA-256, then starts the setup or applies the code patch.
+    /// </summary>
+    public async Task StartInstallAsync(string? token)
+    {
+        if (_latestInfo is not { } info || _busyDownload || _status is "verifying" or "installing")
+        {
+            EmitState();
+            return;
+        }
+        _busyDownload = true;
+        _errorMessage = string.Empty;
+        _message = string.Empty;
+        _downloadedFallbackPath = null;
+        try
+        {
+            var (_, partPath, metaPath, finalPath) = StagingPaths(info);
+            _status = "downloading";
+            EmitState();
+            await DownloadPartAsync(info, token, partPath);
+
+            _status = "verifying";
+            _message = string.Empty;
+            EmitState();
+            var sha = await ComputeSha256HexAsync(partPath);
+            if (new FileInfo(partPath).Length != info.Size || !string.Equals(sha, info.Sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                try { File.Delete(partPath); } catch { }
+                try { File.Delete(metaPath); } catch { }
+                _downloadedBytes = 0;
+                _progress = 0;
+                throw new InvalidOperationException("更新包校验失败（大小或 SHA-256 不一致），已删除损坏的文件，请点「重试更新」。");
+            }
+            File.Move(partPath, finalPath, overwrite: true);
+            try { File.Delete(metaPath); } catch { }
+
+            _status = "installing";
+            _progress = 100;
+            EmitState();
+            if (string.Equals(info.PackageFormat, "win-patch-zip", StringComparison.OrdinalIgnoreCase))
+            {
+                ApplyCodePatchZip(finalPath, info);
+                return;
+            }
+            try
+            {
+                Process.Start(new ProcessStartInfo { FileName = finalPath, UseShellExecute = true });
+            }
+            catch
+            {
+                _downloadedFallbackPath = finalPath;
+                _status = "manual_fallback";
+                _message = $"无法自动启动安装程序，请手动运行 {finalPath}，或点「浏览器下载」重新下载。";
+                EmitState();
+                return;
+            }
+            _onRequestTerminate();
+        }
+        catch (InvalidOperationException ex)
+        {
+            _status = "error";
+            _errorMessage = ex.Message;
+            EmitState();
+        }
+        catch (Exception ex)
+        {
+            _status = "error";
+            _errorMessage = "下载更新失败（" + ex.Message + "），可点「重试更新」或改用浏览器下载。";
+            EmitState();
+        }
+        finally
+        {
+            _busyDownload = false;
+        }
+    }
+
+    private async Task DownloadPartAsync(UpdateInfo info, string? token, string partPath)
+    {
+        var authUri = new Uri(ApiBaseUrl() + info.DownloadPath);
+        var uri = info.DirectDownloadUri ?? await ResolveDownloadUriAsync(authUri, token);
+        var downloaded = PreparePartFile(info);
+        _downloadedBytes = downloaded;
+        _totalBytes = info.Size;
+        var authRetries = 0;
+        var consecutiveFailures = 0;
+        var segments = 0;
+        var lastEmit = 0L;
+        var buffer = new byte[1 << 16];
+        while (downloaded < info.Size)
+        {
+            if (++segments > MaxTotalSegments)
+                throw new InvalidOperationException("下载中断次数过多，请检查网络后点「重试更新」继续（已下载部分会保留）。");
+            long segmentBytes = 0;
+            try
+            {
+                using var req = new HttpRequestMessage(HttpMethod.Get, uri);
+                if (downloaded > 0) req.Headers.Range = new RangeHeaderValue(downloaded, null);
+                if (uri == authUri && !string.IsNullOrEmpty(token))
+                    req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                req.Headers.TryAddWithoutValidation("X-FuGui-Version", CurrentVersion);
+                using var resp = await _downloadHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
+                var code = (int)resp.StatusCode;
+                if (code is 401 or 403)
+                {
+                    if (++authRetries > MaxAuthRetries)
+                        throw new InvalidOperationException($"下载授权失败（HTTP {code}），请稍后重试。");
+                    uri = info.DirectDownloadUri ?? await ResolveDownloadUriAsync(authUri, token);
+                    continue;
+                }
+                if (code != 200 && code != 206)
+                    throw new InvalidOperationException($"下载更新包失败（HTTP {code}），请稍后重试。");
+                // 服务器忽略 Range、返回整个文件时从头写起。
+                if (code == 200) downloaded = 0;
+                await using var body = await resp.Content.ReadAsStreamAsync();
+                await using var file = new FileStream(partPath, code == 200 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.None);
+                while (true)
+                {
+                    using var chunkCts = new CancellationTokenSource(ChunkReadTimeout);
+                    var n = await body.ReadAsync(buffer.AsMemory(0, buffer.Length), chunkCts.Token);
+                    if (n == 0) break;
+                    await file.WriteAsync(buffer.AsMemory(0, n));
+                    downloaded += n;
+                    segmentBytes += n;
+                    _downloadedBytes = downloaded;
+                    _progress = info.Size > 0 ? Math.Min(99.5, downloaded * 100.0 / info.Size) : 0;
+                    if (Environment.TickCount64 - lastEmit >= 200)
+                    {
+                        lastEmit = Environment.TickCount64;
+                        EmitState();
+                    }
+                }
+                if (downloaded < info.Size) throw new IOException("连接提前结束");
+            }
+            catch (Exception ex) when (ex is HttpRequestException or IOException or OperationCanceledException)
+            {
+                consecutiveFailures = segmentBytes >= ProgressResetThresholdBytes ? 1 : consecutiveFailures + 1;
+                if (consecutiveFailures > MaxConsecutiveRetries)
+                    throw new InvalidOperationException("网络多次中断，下载未完成，请点「重试更新」继续（已下载部分会保留）。");
+                _message = $"网络中断，正在从 {downloaded / 1024} KB 处继续下载…";
+                EmitState();
+                await Task.Delay(TimeSpan.FromMilliseconds(500 * consecutiveFailures));
+            }
+        }
+        EmitState();
+    }
+
     // ------------------------------------------------- download URL resolution
 
     /// <summary>
