@@ -68,6 +68,28 @@ public class AppUpdaterTests
     }
 
     [Fact]
+    public async Task DevManifestUpdateDownloadsStraightFromItsAddress()
+    {
+        Environment.SetEnvironmentVariable("FU_GUI_UPDATE_API_BASE", null);
+        Environment.SetEnvironmentVariable("FU_GUI_DEV_MANIFEST_URL", Stubs.BaseUrl + "/dev-update.json");
+        try
+        {
+            using var updater = NewUpdater();
+            await updater.CheckAsync(null, manual: true);
+            Assert.Equal("available", Status);
+            Assert.Equal("2.5.0", _state["latestVersion"]);
+
+            await updater.StartInstallAsync(null);
+            AssertSetupStartedOrLeftForTheUser();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("FU_GUI_DEV_MANIFEST_URL", null);
+            Environment.SetEnvironmentVariable("FU_GUI_UPDATE_API_BASE", Stubs.BaseUrl);
+        }
+    }
+
+    [Fact]
     public async Task DownloadResumesFromThePartFile()
     {
         using var updater = NewUpdater();
