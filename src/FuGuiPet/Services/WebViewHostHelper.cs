@@ -15,8 +15,8 @@ public static class WebViewHostHelper
         WebView2 webView,
         string page,
         bool transparentBackground = false,
-        bool disableContextMenu = false,
-        bool allowZoom = false,
+        bool disableAcceleratorKeys = false,
+        bool allowExternalDrop = false,
         bool devTools = false,
         bool virtualHost = true)
     {
@@ -25,14 +25,16 @@ public static class WebViewHostHelper
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FuGuiPet", "WebView2");
         Directory.CreateDirectory(userDataFolder);
         if (transparentBackground) webView.DefaultBackgroundColor = System.Drawing.Color.Transparent;
+        webView.AllowExternalDrop = allowExternalDrop;
 
         var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
         await webView.EnsureCoreWebView2Async(environment);
         var core = webView.CoreWebView2;
         core.Settings.AreDevToolsEnabled = devTools;
-        core.Settings.AreDefaultContextMenusEnabled = !disableContextMenu;
-        core.Settings.IsZoomControlEnabled = allowZoom;
-        core.Settings.IsPinchZoomEnabled = allowZoom;
+        core.Settings.AreBrowserAcceleratorKeysEnabled = !disableAcceleratorKeys;
+        core.Settings.AreDefaultContextMenusEnabled = false;
+        core.Settings.IsZoomControlEnabled = false;
+        core.Settings.IsPinchZoomEnabled = false;
         core.Settings.IsStatusBarEnabled = false;
 
         var resources = Path.Combine(AppContext.BaseDirectory, "Resources");
