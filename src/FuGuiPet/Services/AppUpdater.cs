@@ -860,7 +860,6 @@ public sealed class AppUpdater : IDisposable
                 await Task.Delay(TimeSpan.FromMilliseconds(500 * consecutiveFailures));
             }
         }
-        EmitState();
     }
 
     // ------------------------------------------------- download URL resolution
