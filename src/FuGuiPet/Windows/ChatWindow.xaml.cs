@@ -51,7 +51,12 @@ public partial class ChatWindow : Window {
     public async Task EnsureInitializedAsync() {
         if (_initialized) return;
         _initialized = true;
-        await WebViewHostHelper.InitializeWebViewAsync(ChatBrowser, "chat.html", virtualHost: true);
+        try {
+            await WebViewHostHelper.InitializeWebViewAsync(ChatBrowser, "chat.html", virtualHost: true);
+        } catch {
+            _initialized = false;  // 初始化失败时允许下次重试
+            throw;
+        }
         ChatBrowser.CoreWebView2!.WebMessageReceived += OnWebMessageReceived;
         ChatBrowser.CoreWebView2!.ProcessFailed += async (_, _) => {
             // WebView2 子进程崩溃/被回收时重新导航：

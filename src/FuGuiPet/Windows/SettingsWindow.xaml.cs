@@ -36,7 +36,15 @@ public partial class SettingsWindow : Window
     {
         if (_initialized) return;
         _initialized = true;
-        await WebViewHostHelper.InitializeWebViewAsync(SettingsBrowser, "settings.html", false, false, false, false);
+        try
+        {
+            await WebViewHostHelper.InitializeWebViewAsync(SettingsBrowser, "settings.html", false, false, false, false);
+        }
+        catch
+        {
+            _initialized = false;
+            throw;
+        }
         SettingsBrowser.CoreWebView2.WebMessageReceived += OnWebMessageReceived;
         SettingsBrowser.CoreWebView2.ProcessFailed += async (_, _) =>
         {
