@@ -64,7 +64,7 @@ public partial class ChatWindow : Window {
             await Task.Delay(250);
             _pageGeneration++;  // 标记旧环境失效，PetWindow.OpenChat 会据此重建
             IsReady = false;
-            try { ChatBrowser.CoreWebView2?.Navigate("https://fugui.app/chat.html"); } catch { }
+            try { ChatBrowser.CoreWebView2?.Navigate($"https://{WebViewHostHelper.VirtualHostName}/chat.html"); } catch { }
         };
     }
 

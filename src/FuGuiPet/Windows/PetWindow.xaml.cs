@@ -142,7 +142,7 @@ public partial class PetWindow : Window
                 try
                 {
                     await Task.Delay(300);
-                    Browser.CoreWebView2?.Navigate("https://fugui.app/index.html");
+                    Browser.CoreWebView2?.Navigate($"https://{WebViewHostHelper.VirtualHostName}/index.html");
                 }
                 catch { }
             };
@@ -585,14 +585,12 @@ public partial class PetWindow : Window
         var maxX = wa.Right - marginRight * stepH;
         if (_chatTailSide == "right")
         {
-            var chatWindowWidthPx = ((FrameworkElement)_chatWindow).Width;
-            var minChatX = wa.Left + (8 + chatWindowWidthPx + 50 * _scale - 4 - Width / 2) * stepH;
+            var minChatX = wa.Left + (8 + _chatWindow.Width + 50 * _scale - 4 - Width / 2) * stepH;
             if (minChatX <= maxX) minX = Math.Max(minX, minChatX);
         }
         else
         {
-            var chatWindowWidthPx = ((FrameworkElement)_chatWindow).Width;
-            var maxChatX = wa.Right - (8 + chatWindowWidthPx + 50 * _scale - 4 + Width / 2) * stepH;
+            var maxChatX = wa.Right - (8 + _chatWindow.Width + 50 * _scale - 4 + Width / 2) * stepH;
             if (maxChatX >= minX) maxX = Math.Min(maxX, maxChatX);
         }
         var minY = wa.Top - marginTop * stepV;
@@ -889,7 +887,7 @@ public partial class PetWindow : Window
                     // 前端上报的猫身体实测矩形（DIP），视口尺寸与窗口一致时才采用。
                     if (root.TryGetProperty("viewportWidth", out var vw) && root.TryGetProperty("viewportHeight", out var vh) &&
                         Math.Abs(vw.GetDouble() - Width) < 4 && Math.Abs(vh.GetDouble() - Height) < 4 &&
-                        root.TryGetProperty("rect", out var snRect) && ReadRect(snRect) is { } r)
+                        root.TryGetProperty("rect", out var rectNode) && ReadRect(rectNode) is { } r)
                     {
                         r.Intersect(new Rect(0, 0, Width, Height));
                         if (r.IsEmpty) break;
@@ -999,7 +997,7 @@ public partial class PetWindow : Window
                     var clientX = cx.GetDouble();
                     var clientY = cy.GetDouble();
                     var clientPoint = new Point(clientX, clientY);
-                    var hitPetTouch = root.TryGetProperty("hitPetTouch", out var hpTouch) && hpTouch.ValueKind == JsonValueKind.True;
+                    var hitPetTouch = root.TryGetProperty("hitPetTouch", out var hitNode) && hitNode.ValueKind == JsonValueKind.True;
                     if (!hitPetTouch && !HitSubjectRect(10).Contains(clientPoint)) break;
                     if (!NativeMethods.GetCursorPos(out var cursor)) break;
                     _isDraggingPointer = true;
@@ -1018,9 +1016,9 @@ public partial class PetWindow : Window
                 case "winPointerUp":
                 {
                     if (!_isDraggingPointer) return;
-                    var jsDragged = root.TryGetProperty("dragged", out var jdN) && jdN.ValueKind == JsonValueKind.True;
-                    var jsCanceled = root.TryGetProperty("canceled", out var jcN) && jcN.ValueKind == JsonValueKind.True;
-                    var jsHit = root.TryGetProperty("hitPetTouch", out var jhtN) && jhtN.ValueKind == JsonValueKind.True;
+                    var jsDragged = root.TryGetProperty("dragged", out var draggedNode) && draggedNode.ValueKind == JsonValueKind.True;
+                    var jsCanceled = root.TryGetProperty("canceled", out var canceledNode) && canceledNode.ValueKind == JsonValueKind.True;
+                    var jsHit = root.TryGetProperty("hitPetTouch", out var hitNode) && hitNode.ValueKind == JsonValueKind.True;
                     CompletePetDrag(jsCanceled, jsHit, jsDragged);
                     break;
                 }
@@ -1028,7 +1026,7 @@ public partial class PetWindow : Window
                     if (root.TryGetProperty("clientX", out var rcx) && root.TryGetProperty("clientY", out var rcy))
                     {
                         var rp = new Point(rcx.GetDouble(), rcy.GetDouble());
-                        var hitPetTouch = root.TryGetProperty("hitPetTouch", out var hpN) && hpN.ValueKind == JsonValueKind.True;
+                        var hitPetTouch = root.TryGetProperty("hitPetTouch", out var hitNode) && hitNode.ValueKind == JsonValueKind.True;
                         if (!WheelOpen && !hitPetTouch && !HitSubjectRect(12).Contains(rp)) break;
                         if (_hwnd != IntPtr.Zero) NativeMethods.SetForegroundWindow(_hwnd);
                         Activate();
@@ -1134,8 +1132,8 @@ public partial class PetWindow : Window
 
     private void PositionChatWindow(ChatWindow window, bool allowSideFlip = true)
     {
-        var width = ((FrameworkElement)window).Width;
-        var height = ((FrameworkElement)window).Height;
+        var width = window.Width;
+        var height = window.Height;
         var side = _chatTailSide;
         var petRect = new Rect(CurrentWindowOriginDip(), new Size(Width, Height));
         var visible = CurrentWorkArea();
@@ -1149,13 +1147,13 @@ public partial class PetWindow : Window
             var bodyMinX = _wheelExtent is { } e ? petRect.X + e.Left : (paw.X - 185 * _scale);
             var bodyMaxX = _wheelExtent is { } e2 ? petRect.X + e2.Right : (paw.X + 185 * _scale);
             var panelTopY = _wheelExtent is { } e3 ? petRect.Y + e3.Top : (catTop - 120 * _scale);
-            var chosenX = bodyMinX - 14 - width;
-            var rightX = bodyMaxX + 14;
-            var rightSpace = chosenX >= visible.Left + 8;
-            var leftSpace = rightX + width <= visible.Right - 8;
-            if (_chatTailSide == "left" && leftSpace) { idealX = rightX; chosenSide = "left"; }
-            else if (rightSpace) { idealX = chosenX; chosenSide = "right"; }
-            else if (leftSpace) { idealX = rightX; chosenSide = "left"; }
+            var rightX = bodyMinX - 14 - width;
+            var leftX = bodyMaxX + 14;
+            var rightSpace = rightX >= visible.Left + 8;
+            var leftSpace = leftX + width <= visible.Right - 8;
+            if (_chatTailSide == "left" && leftSpace) { idealX = leftX; chosenSide = "left"; }
+            else if (rightSpace) { idealX = rightX; chosenSide = "right"; }
+            else if (leftSpace) { idealX = leftX; chosenSide = "left"; }
             else if (panelTopY - 14 - height >= visible.Top + 8) { idealX = Math.Clamp(paw.X - width / 2, visible.Left + 8, visible.Right - width - 8); topY = panelTopY - 14 - height; }
             else if (bodyMinX - visible.Left >= visible.Right - bodyMaxX) { idealX = visible.Left + 8; chosenSide = "right"; }
             else { idealX = visible.Right - width - 8; chosenSide = "left"; }
@@ -1257,7 +1255,7 @@ public partial class PetWindow : Window
             ["type"] = "chatState",
             ["payload"] = payload,
         });
-        // mirror to home chat panel
+        // 同步到主页聊天面板
         _settingsWindow?.Send(new Dictionary<string, object?>
         {
             ["type"] = "homeChatState",
@@ -1364,7 +1362,7 @@ public partial class PetWindow : Window
         ShowPet();
         if (_chatWindow is null)
         {
-            _chatWindow = new ChatWindow(body => OnChatWebMessage(body))
+            _chatWindow = new ChatWindow(OnChatWebMessage)
             {
                 Owner = this,
             };
@@ -1449,9 +1447,9 @@ public partial class PetWindow : Window
                 // 缺失或非正整数的 requestId 静默忽略
                 var requestId = bodyRid.GetInt32();
                 if (requestId <= 0) return;
-                var awaitingNickname = body.TryGetProperty("awaitingNickname", out var ann) && ann.ValueKind == JsonValueKind.True;
+                var awaitingNickname = body.TryGetProperty("awaitingNickname", out var awaitingNicknameNode) && awaitingNicknameNode.ValueKind == JsonValueKind.True;
                 var generation = _chatWindow?.PageGeneration ?? 0;
-                if (IsNightLocked() || (body.TryGetProperty("sleepMessage", out var smN) && smN.ValueKind == JsonValueKind.True))
+                if (IsNightLocked() || (body.TryGetProperty("sleepMessage", out var sleepMessageNode) && sleepMessageNode.ValueKind == JsonValueKind.True))
                 {
                     var (wakeAt, sleepAt) = CurrentSleepWindow();
                     var sleepResult = await _chatClient.SendSleepMessageAsync(text, wakeAt, sleepAt);
@@ -1504,7 +1502,7 @@ public partial class PetWindow : Window
         }
     }
 
-    private static void BringWindowToFront(System.Windows.Window window)
+    private static void BringWindowToFront(Window window)
     {
         if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
         window.Show();

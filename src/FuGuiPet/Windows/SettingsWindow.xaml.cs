@@ -53,7 +53,7 @@ public partial class SettingsWindow : Window
             try
             {
                 await Task.Delay(250);
-                SettingsBrowser.CoreWebView2?.Navigate("https://fugui.app/settings.html");
+                SettingsBrowser.CoreWebView2?.Navigate($"https://{WebViewHostHelper.VirtualHostName}/settings.html");
             }
             catch { }
         };
