@@ -126,8 +126,8 @@ public sealed class AppUpdater : IDisposable
         _onStateChange = onStateChange;
         _onMandatoryRequired = onMandatoryRequired;
         _onRequestTerminate = onRequestTerminate;
-        var asm = Assembly.GetExecutingAssembly().GetName().Version;
-        CurrentVersion = asm is null ? "2.4.7" : $"{asm.Major}.{asm.Minor}.{Math.Max(0, asm.Build)}";
+        var version = Assembly.GetExecutingAssembly().GetName().Version;
+        CurrentVersion = version is null ? "2.4.7" : $"{version.Major}.{version.Minor}.{Math.Max(0, version.Build)}";
 
         _checkHttp = new HttpClient(new HttpClientHandler
         {
@@ -501,7 +501,7 @@ public sealed class AppUpdater : IDisposable
             var notes = root.TryGetProperty("notes", out var nt) && nt.ValueKind == JsonValueKind.String
                 ? (nt.GetString() ?? string.Empty).Trim()
                 : "富贵有新版本啦，请更新后继续使用。";
-            var size = root.TryGetProperty("size", out var zk) && zk.TryGetInt64(out var z) ? z : 0L;
+            var size = root.TryGetProperty("size", out var sz) && sz.TryGetInt64(out var sv) ? sv : 0L;
             var sha = root.TryGetProperty("sha256", out var sh) && sh.ValueKind == JsonValueKind.String
                 ? (sh.GetString() ?? string.Empty).Trim().ToLowerInvariant()
                 : string.Empty;
@@ -522,7 +522,7 @@ public sealed class AppUpdater : IDisposable
             FallbackPackage? fullFallback = null;
             if (root.TryGetProperty("fullFallback", out var fb) && fb.ValueKind == JsonValueKind.Object)
             {
-                var fbFn = SafeFilename(fb.TryGetProperty("filename", out var fff) && fff.ValueKind == JsonValueKind.String ? fff.GetString() : null);
+                var fbFn = SafeFilename(fb.TryGetProperty("filename", out var ffn) && ffn.ValueKind == JsonValueKind.String ? ffn.GetString() : null);
                 var fbSize = fb.TryGetProperty("size", out var fsz) && fsz.TryGetInt64(out var fsv) ? fsv : 0L;
                 var fbSha = fb.TryGetProperty("sha256", out var fsh) && fsh.ValueKind == JsonValueKind.String ? (fsh.GetString() ?? string.Empty).Trim().ToLowerInvariant() : string.Empty;
                 var fbPath = fb.TryGetProperty("downloadPath", out var fdp) && fdp.ValueKind == JsonValueKind.String ? (fdp.GetString() ?? "/api/update/installer?platform=win") : "/api/update/installer?platform=win";
@@ -631,16 +631,15 @@ public sealed class AppUpdater : IDisposable
             var notes = root.TryGetProperty("notes", out var nt) && nt.ValueKind == JsonValueKind.String
                 ? (nt.GetString() ?? string.Empty).Trim()
                 : "富贵有新版本啦，请更新后继续使用。";
-            var fSize = wObj.TryGetProperty("size", out var sz) && sz.TryGetInt64(out var x) ? x : 0L;
+            var fSize = wObj.TryGetProperty("size", out var sz) && sz.TryGetInt64(out var sv) ? sv : 0L;
             var fSha = wObj.TryGetProperty("sha256", out var sh) && sh.ValueKind == JsonValueKind.String
                 ? (sh.GetString() ?? string.Empty).Trim().ToLowerInvariant()
                 : string.Empty;
             var fFile = SafeFilename(wObj.TryGetProperty("filename", out var fn) && fn.ValueKind == JsonValueKind.String ? fn.GetString() : null);
 
             var fullFallback = new FallbackPackage(fFile, fSize, fSha, "/api/update/installer?platform=win", abs);
-            var fullInfo = new UpdateInfo(latestVersion, mandatory, notes, fSize, fSha, fFile, "/api/update/installer?platform=win", abs, "full", "win-setup-exe");
+            var info = new UpdateInfo(latestVersion, mandatory, notes, fSize, fSha, fFile, "/api/update/installer?platform=win", abs, "full", "win-setup-exe");
 
-            UpdateInfo info = fullInfo;
             var installAssets = NegotiableLocalAssetsVersion();
             if (!string.IsNullOrEmpty(installAssets) &&
                 wObj.TryGetProperty("delta", out var deltaProp) && deltaProp.ValueKind == JsonValueKind.Object)
@@ -675,7 +674,7 @@ public sealed class AppUpdater : IDisposable
                     var dFormat = deltaProp.TryGetProperty("format", out var dfm) && dfm.ValueKind == JsonValueKind.String
                         ? (dfm.GetString() ?? "win-patch-zip").Trim().ToLowerInvariant()
                         : "win-patch-zip";
-                    var deltaInfo = new UpdateInfo(
+                    info = new UpdateInfo(
                         latestVersion,
                         mandatory,
                         notes,
@@ -687,7 +686,6 @@ public sealed class AppUpdater : IDisposable
                         "delta",
                         dFormat,
                         fullFallback);
-                    info = deltaInfo;
                 }
             }
 
