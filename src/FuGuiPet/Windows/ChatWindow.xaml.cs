@@ -13,7 +13,7 @@ namespace FuGuiPet.Windows;
 
 public partial class ChatWindow : Window {
     private readonly Action<JsonElement> _onMessage;
-    private bool _initialized;
+    private Task? _initialization;
     private bool _allowClose;
     private int _pageGeneration;
 
@@ -49,12 +49,15 @@ public partial class ChatWindow : Window {
     }
 
     public async Task EnsureInitializedAsync() {
-        if (_initialized) return;
-        _initialized = true;
+        if (_initialization != null) {
+            await _initialization;  // 初始化进行中时等它完成
+            return;
+        }
+        _initialization = WebViewHostHelper.InitializeWebViewAsync(ChatBrowser, "chat.html", virtualHost: true);
         try {
-            await WebViewHostHelper.InitializeWebViewAsync(ChatBrowser, "chat.html", virtualHost: true);
+            await _initialization;
         } catch {
-            _initialized = false;  // 初始化失败时允许下次重试
+            _initialization = null;  // 初始化失败时允许下次重试
             throw;
         }
         ChatBrowser.CoreWebView2!.WebMessageReceived += OnWebMessageReceived;

@@ -13,7 +13,7 @@ public partial class SettingsWindow : Window
 {
     private readonly Action<JsonElement> _onMessage;
     private readonly Action _onHidden;
-    private bool _initialized;
+    private Task? _initialization;
     private bool _allowClose;
     public bool IsReady { get; private set; }
     public int PageGeneration { get; private set; }
@@ -34,15 +34,19 @@ public partial class SettingsWindow : Window
 
     public async Task EnsureInitializedAsync()
     {
-        if (_initialized) return;
-        _initialized = true;
+        if (_initialization != null)
+        {
+            await _initialization;
+            return;
+        }
+        _initialization = WebViewHostHelper.InitializeWebViewAsync(SettingsBrowser, "settings.html", false, false, false, false);
         try
         {
-            await WebViewHostHelper.InitializeWebViewAsync(SettingsBrowser, "settings.html", false, false, false, false);
+            await _initialization;
         }
         catch
         {
-            _initialized = false;
+            _initialization = null;
             throw;
         }
         SettingsBrowser.CoreWebView2.WebMessageReceived += OnWebMessageReceived;
