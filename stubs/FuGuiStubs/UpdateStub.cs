@@ -9,6 +9,8 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
@@ -18,6 +20,9 @@ public static class UpdateStub
 {
     /// <summary>收到过的 Range 请求头，按文件名记录。</summary>
     public static ConcurrentQueue<string> ServedRanges { get; } = new();
+
+    /// <summary>为 true 时，下一次文件请求只收不答（不发响应头），直到客户端断开。</summary>
+    public static bool StallNextDownload { get; set; }
 
     public static void Map(WebApplication app, string folder)
     {
@@ -80,8 +85,13 @@ public static class UpdateStub
                 : Results.NotFound();
         });
 
-        app.MapGet("/files/{name}", (string name, HttpRequest request) =>
+        app.MapGet("/files/{name}", async (string name, HttpRequest request) =>
         {
+            if (StallNextDownload)
+            {
+                StallNextDownload = false;
+                await Task.Delay(Timeout.Infinite, request.HttpContext.RequestAborted);
+            }
             var path = Path.Combine(folder, Path.GetFileName(name));
             if (!File.Exists(path) || name == "update.json") return Results.NotFound();
             ServedRanges.Enqueue($"{name} {request.Headers.Range}");

@@ -110,6 +110,18 @@ public class AppUpdaterTests
     }
 
     [Fact]
+    public async Task DownloadThatGetsNoResponseHeadersIsRetried()
+    {
+        using var updater = NewUpdater();
+        await updater.CheckAsync(null, manual: true);
+        UpdateStub.StallNextDownload = true;
+
+        var install = updater.StartInstallAsync(null);
+        Assert.Same(install, await Task.WhenAny(install, Task.Delay(TimeSpan.FromMinutes(2))));
+        AssertSetupStartedOrLeftForTheUser();
+    }
+
+    [Fact]
     public async Task Sha256MismatchDeletesThePartAndEndsInError()
     {
         using var updater = NewUpdater();

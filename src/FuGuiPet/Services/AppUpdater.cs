@@ -90,7 +90,7 @@ public sealed class AppUpdater : IDisposable
         "dl.desktoppet.example",
     };
 
-    /// <summary>Bounded read window for a single chunk.</summary>
+    /// <summary>Bounded read window for a single chunk, or for the response headers.</summary>
     private static readonly TimeSpan ChunkReadTimeout = TimeSpan.FromSeconds(60);
 
     private string _status = "idle";
@@ -142,7 +142,7 @@ public sealed class AppUpdater : IDisposable
             AllowAutoRedirect = false,
         })
         {
-            // Keep TCP alive; actual body reads are bounded per-chunk.
+            // Keep TCP alive; the wait for headers and each body read are bounded.
             Timeout = Timeout.InfiniteTimeSpan,
         };
     }
@@ -815,7 +815,8 @@ public sealed class AppUpdater : IDisposable
                 if (uri == authUri && !string.IsNullOrEmpty(token))
                     req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 req.Headers.TryAddWithoutValidation("X-FuGui-Version", CurrentVersion);
-                using var resp = await _downloadHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
+                using var headersCts = new CancellationTokenSource(ChunkReadTimeout);
+                using var resp = await _downloadHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, headersCts.Token);
                 var code = (int)resp.StatusCode;
                 if (code is 401 or 403)
                 {
